@@ -1,0 +1,26 @@
+using RenlaVan.Interfaces.Dispatchers;
+using RenlaVan.Utilities.Dispatchers;
+
+namespace RenlaVan.Utilities.Extensions
+{
+	public static class DispatcherExtensions
+	{
+		/// <summary>
+		/// Wraps the dispatcher so its invokes and posts are logged; with enable false the same
+		/// instance comes back.
+		/// </summary>
+		public static IDispatcher WithLogging(this IDispatcher dispatcher, bool enable = true)
+		{
+			if (enable)
+			{
+				IDispatcher dispatcherWithLogging = new DispatcherWithLogging(dispatcher);
+
+				return dispatcherWithLogging;
+			}
+			else
+			{
+				return dispatcher;
+			}
+		}
+	}
+}
