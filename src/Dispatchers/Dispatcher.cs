@@ -53,6 +53,7 @@ namespace RenlaVan.Utilities.Dispatchers
 			DispatcherItemsPerPriority.Add(DispatcherPriority.AboveNormal, new Queue<DispatcherItem>());
 			DispatcherItemsPerPriority.Add(DispatcherPriority.Normal, new Queue<DispatcherItem>());
 			DispatcherItemsPerPriority.Add(DispatcherPriority.BelowNormal, new Queue<DispatcherItem>());
+			DispatcherItemsPerPriority.Add(DispatcherPriority.Low, new Queue<DispatcherItem>());
 			DispatcherItemsPerPriority.Add(DispatcherPriority.Idle, new Queue<DispatcherItem>());
 			// Events are pushed before the start/stop action, so they are disposed after the
 			// thread has stopped.

@@ -82,7 +82,7 @@ namespace RenlaVan.Utilities.Logging
             {
                 if (LogToConsole)
                 {
-                    Console.WriteLine(logLine);
+                    System.Console.WriteLine(logLine);
                 }
                 LogFile.Log(logLine);
             }, DispatcherPriority.Low);

@@ -1,0 +1,7 @@
+namespace RenlaVan.Interfaces.Process
+{
+	public interface ICommandLineArguments
+	{
+		T GetArgumentValue<T>(string argumentName, T defaultValue);
+	}
+}

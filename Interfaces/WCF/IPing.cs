@@ -1,0 +1,11 @@
+using System.ServiceModel;
+
+namespace RenlaVan.Interfaces.WCF
+{
+	[ServiceContract]
+	public interface IPing
+	{
+		[OperationContract]
+		bool Ping();
+	}
+}

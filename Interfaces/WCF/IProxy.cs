@@ -1,0 +1,7 @@
+namespace RenlaVan.Interfaces.WCF
+{
+	public interface IProxy : ISimpleProxy
+	{
+		bool Ping();
+	}
+}
