@@ -242,7 +242,7 @@ namespace System.ServiceModel
 			lock (OpenHosts)
 			{
 				if (OpenHosts.TryGetValue(EndpointAddress.Key(address), out var host) &&
-					host.Endpoints.Any(x => x.Address == null ? false : EndpointAddress.Key(x.Address) == EndpointAddress.Key(address) && method.DeclaringType.IsAssignableFrom(x.Contract)))
+					host.Endpoints.Any(x => x.Address != null && EndpointAddress.Key(x.Address) == EndpointAddress.Key(address) && method.DeclaringType.IsAssignableFrom(x.Contract)))
 				{
 					return host.SingletonInstance;
 				}
@@ -360,22 +360,15 @@ namespace System.ServiceModel
 		{
 			var call = (IMethodCallMessage)message;
 			var method = (MethodInfo)call.MethodBase;
-			try
+			if (Factory.State != CommunicationState.Opened)
 			{
-				if (Factory.State != CommunicationState.Opened)
-				{
-					throw new CommunicationException("The communication object has been closed.");
-				}
+				throw new CommunicationException("The communication object has been closed.");
+			}
 
-				var (target, context) = Resolve(method);
-				var served = Task.Run(() => Serve(method, target, call.Args, context));
-				var isOneWay = method.GetCustomAttribute<OperationContractAttribute>()?.IsOneWay ?? false;
-				return new ReturnMessage(isOneWay ? null : served.Result, null, 0, call.LogicalCallContext, call);
-			}
-			catch (AggregateException exception)
-			{
-				throw exception.InnerException;
-			}
+			var (target, context) = Resolve(method);
+			var served = Task.Run(() => Serve(method, target, call.Args, context));
+			var isOneWay = method.GetCustomAttribute<OperationContractAttribute>()?.IsOneWay ?? false;
+			return new ReturnMessage(isOneWay ? null : served.GetAwaiter().GetResult(), null, 0, call.LogicalCallContext, call);
 		}
 
 		private static object Serve(MethodInfo method, object target, object[] arguments, OperationContext context)
