@@ -239,10 +239,11 @@ namespace System.ServiceModel
 		/// </summary>
 		internal static object FindService(Uri address, MethodInfo method)
 		{
+			var key = EndpointAddress.Key(address);
 			lock (OpenHosts)
 			{
-				if (OpenHosts.TryGetValue(EndpointAddress.Key(address), out var host) &&
-					host.Endpoints.Any(x => x.Address != null && EndpointAddress.Key(x.Address) == EndpointAddress.Key(address) && method.DeclaringType.IsAssignableFrom(x.Contract)))
+				if (OpenHosts.TryGetValue(key, out var host) &&
+					host.Endpoints.Any(x => x.Address != null && EndpointAddress.Key(x.Address) == key && method.DeclaringType.IsAssignableFrom(x.Contract)))
 				{
 					return host.SingletonInstance;
 				}
