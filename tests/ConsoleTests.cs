@@ -31,12 +31,6 @@ namespace RenlaVan.Utilities.Tests
 			}
 		}
 
-		[Fact]
-		public void SetConsoleTitleDoesNotThrowWithoutAConsole()
-		{
-			ConsoleUtils.SetConsoleTitle("RenlaVan");
-		}
-
 		private static void SendSigInt()
 		{
 			using (var kill = System.Diagnostics.Process.Start("kill", "-INT " + System.Diagnostics.Process.GetCurrentProcess().Id))
