@@ -26,7 +26,15 @@ namespace RenlaVan.Utilities.FileAndDisk
 			// Opened with read rights only, so the view must also be read-only.
 			MMF = MemoryMappedFile.OpenExisting(memoryMappedFileName, MemoryMappedFileRights.Read);
 			// The view is owned by this stream and is released before the mapping it came from.
-			Stream = MMF.CreateViewStream(0, size, MemoryMappedFileAccess.Read);
+			try
+			{
+				Stream = MMF.CreateViewStream(0, size, MemoryMappedFileAccess.Read);
+			}
+			catch
+			{
+				MMF.Dispose();
+				throw;
+			}
 		}
 
 		/// <summary>
