@@ -197,6 +197,7 @@ namespace RenlaVan.Utilities.Tests
 				proxy.Notifications.Changed.Associate(stack, received.Add);
 				stub.Initialize();
 				proxy.ProxyItf.Connect();
+				proxy.ProxyItf.Connect();
 
 				stub.FireCallback("Changed", "all");
 				proxy.SetCallbacksOfInterest(new[] { "Changed" });
@@ -210,11 +211,53 @@ namespace RenlaVan.Utilities.Tests
 				stub.Initialize();
 				Assert.True(proxy.ProxyItf.Ping());
 				Assert.Equal(2, stub.NumberOfSubscribers);
+				stub.FireCallback("Other", "other");
 				stub.FireCallback("Changed", "again");
 				dispatcher.WaitForIdle();
 
 				Assert.Equal(1, stub.NumberOfSubscribers);
 				Assert.Equal(new[] { "all", "changed", "again" }, received);
+			}
+		}
+
+		[Fact]
+		public void AProxyThatIsNotConnectedFailsItsCallsAndKeepsItsCallbacksOfInterest()
+		{
+			using (var stack = new DisposeStack())
+			{
+				IDispatcher dispatcher = new Dispatcher(stack, "Id", "Notifications").DispatcherItf;
+				var stub = new TestStub(stack, false);
+				var proxy = new TestProxyWithNotifications(stack, dispatcher);
+				var received = new System.Collections.Generic.List<string>();
+				proxy.Notifications.Changed.Associate(stack, received.Add);
+				stub.Initialize();
+
+				proxy.ProxyItf.ServerModel.HostName = null;
+				proxy.ProxyItf.Connect();
+				Assert.False(proxy.ProxyItf.Ping());
+
+				proxy.SetCallbacksOfInterest(new[] { "Changed" });
+				proxy.ProxyItf.ServerModel.HostName = "localhost";
+				proxy.ProxyItf.Connect();
+				stub.FireCallback("Other", "other");
+				stub.FireCallback("Changed", "changed");
+				dispatcher.WaitForIdle();
+				Assert.Equal(new[] { "changed" }, received);
+			}
+		}
+
+		[Fact]
+		public void SubscribersDetailsAreASnapshot()
+		{
+			var subscriptions = new WCFSubscriptions<ITestCallbacks, int>();
+			subscriptions.AddSubscription(1, (null, "Id1", "IP", "Process"), Constants.AllCallbacks);
+
+			using (var details = subscriptions.SubscribersDetails.GetEnumerator())
+			{
+				Assert.True(details.MoveNext());
+				subscriptions.AddSubscription(2, (null, "Id2", "IP", "Process"), Constants.AllCallbacks);
+				Assert.Equal("Id1;IP;Process", details.Current);
+				Assert.False(details.MoveNext());
 			}
 		}
 

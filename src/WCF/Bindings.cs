@@ -149,7 +149,7 @@ namespace RenlaVan.Utilities.WCF
 			return returnValue;
 		}
 
-		private const SecurityMode TCPSecurityMode = SecurityMode.None;
+		private const SecurityMode TCPSecurityMode = SecurityMode.Transport;
 		private const bool PortSharingEnabled = false;
 		private const int MessageSize = 50 * 1024 * 1024;
 		private const int BufferSize = 80 * 1024;

@@ -15,7 +15,7 @@ namespace RenlaVan.Utilities.WCF
 
 		public void SetCallbacksOfInterest(string[] callbacksOfInterest)
 		{
-			if (ConnectionWithSubscription.SetCallbacksOfInterest(callbacksOfInterest))
+			if (ConnectionWithSubscription == null || !ConnectionWithSubscription.Connected || ConnectionWithSubscription.SetCallbacksOfInterest(callbacksOfInterest))
 			{
 				CallbacksOfInterest = callbacksOfInterest;
 			}

@@ -40,25 +40,25 @@ namespace RenlaVan.Utilities.WCF
 
 		protected TResult DoRemoteCall<TResult>(Func<TChannel, TResult> interfaceMethod)
 		{
-			var returnValue = Connection.DoRemoteCall(interfaceMethod, RecoverRemoteCall, RethrowExceptionOnRemoteCall);
+			var returnValue = Connection == null ? default(TResult) : Connection.DoRemoteCall(interfaceMethod, RecoverRemoteCall, RethrowExceptionOnRemoteCall);
 			return returnValue;
 		}
 
 		protected TResult DoRemoteCall<TResult>(Func<TChannel, TResult> interfaceMethod, bool recoverRemoteCall, bool rethrowExceptionOnRemoteCall)
 		{
-			var returnValue = Connection.DoRemoteCall(interfaceMethod, recoverRemoteCall, rethrowExceptionOnRemoteCall);
+			var returnValue = Connection == null ? default(TResult) : Connection.DoRemoteCall(interfaceMethod, recoverRemoteCall, rethrowExceptionOnRemoteCall);
 			return returnValue;
 		}
 
 		protected bool DoRemoteCall(Action<TChannel> interfaceMethod, bool recoverRemoteCall, bool rethrowExceptionOnRemoteCall)
 		{
-			var returnValue = Connection.DoRemoteCall(interfaceMethod, recoverRemoteCall, rethrowExceptionOnRemoteCall);
+			var returnValue = Connection != null && Connection.DoRemoteCall(interfaceMethod, recoverRemoteCall, rethrowExceptionOnRemoteCall);
 			return returnValue;
 		}
 
 		protected bool DoRemoteCall(Action<TChannel> interfaceMethod)
 		{
-			var returnValue = Connection.DoRemoteCall(interfaceMethod, RecoverRemoteCall, RethrowExceptionOnRemoteCall);
+			var returnValue = Connection != null && Connection.DoRemoteCall(interfaceMethod, RecoverRemoteCall, RethrowExceptionOnRemoteCall);
 			return returnValue;
 		}
 

@@ -31,10 +31,12 @@ namespace RenlaVan.Utilities.WCF
 
         public bool ConnectToService(string serviceUri, object callback, string[] callbacksOfInterest, bool streamingMode = false)
         {
+            // A second connect while subscribed keeps the existing subscription, as the base keeps
+            // the existing channel.
             var success = base.ConnectToService(serviceUri, callback, streamingMode);
-            if (!success)
+            if (!success || this.Subscribed)
             {
-                return false;
+                return success;
             }
 
             this.CallbacksOfInterest = callbacksOfInterest;
@@ -117,8 +119,9 @@ namespace RenlaVan.Utilities.WCF
                 return false;
             }
 
-            // Returns true even when the remote call fails, because the result of DoRemoteCall is
-            // ignored.
+            // Kept for resubscribing after a reconnect. Returns true even when the remote call
+            // fails, because the result of DoRemoteCall is ignored.
+            this.CallbacksOfInterest = callbacksOfInterest;
             this.DoRemoteCall(channel => channel.SetCallbacksOfInterest(this.SubscriptionId, callbacksOfInterest), false, false);
             return true;
         }

@@ -189,9 +189,10 @@ namespace RenlaVan.Utilities.WCF
                     }
                 }
 
-                // The host is dropped even when closing throws, but ServiceStarted stays true, so
-                // later StopService calls get a null host.
+                // The host is dropped even when closing throws, and ServiceStarted with it, so
+                // StartService can be called again.
                 this._serviceHost = null;
+                this.ServiceStarted = false;
 
                 success = false;
             }

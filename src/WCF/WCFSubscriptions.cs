@@ -13,9 +13,18 @@ namespace RenlaVan.Utilities.WCF
         private Dictionary<TSubscriptionId, SubscriberDetails> Subscribers { get; } = new Dictionary<TSubscriptionId, SubscriberDetails>();
 
         /// <summary>
-        /// This enumerates the dictionary without taking the lock.
+        /// A snapshot of the subscribers, taken under the lock.
         /// </summary>
-        public IEnumerable<string> SubscribersDetails => this.Subscribers.Values.Select(item => item.ClientId + ";" + item.ClientIPAddress + ";" + item.ClientProcessName);
+        public IEnumerable<string> SubscribersDetails
+        {
+            get
+            {
+                lock (this.Subscribers)
+                {
+                    return this.Subscribers.Values.Select(item => item.ClientId + ";" + item.ClientIPAddress + ";" + item.ClientProcessName).ToArray();
+                }
+            }
+        }
 
         public void AddSubscription(TSubscriptionId subscriptionId, (TCallbackChannel callbackChannel, string clientId, string clientIPAddress, string clientProcessName) clientInfo, string[] callbacksOfInterest)
         {

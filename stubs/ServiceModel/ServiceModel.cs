@@ -41,6 +41,7 @@ namespace System.ServiceModel
 	public enum SecurityMode
 	{
 		None,
+		Transport,
 	}
 
 	public enum NetNamedPipeSecurityMode
