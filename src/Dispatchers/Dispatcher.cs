@@ -62,7 +62,7 @@ namespace RenlaVan.Utilities.Dispatchers
 			// Background thread, so it does not keep the process alive.
 			DispatcherThread = new Thread(ProcessQueue) { IsBackground = true, Name = name };
 			// Starts the thread now; on disposal sets the stop flag and joins it.
-			DisposeStack.Push<DisposableAction>(new DisposableAction(Start, Stop));
+			DisposeStack.Push(new DisposableAction(Start, Stop));
 		}
 
 		private void Start()
@@ -181,12 +181,10 @@ namespace RenlaVan.Utilities.Dispatchers
 
 			// Lowest enum key first; only the first non-empty queue loses an item, since the query
 			// is lazy.
-			DispatcherItem dispatcherItem = (from kvp
+			return (from kvp
 				in this.DispatcherItemsPerPriority.OrderBy(x => x.Key)
 				where kvp.Value.Count > 0
 				select kvp.Value.Dequeue()).FirstOrDefault();
-
-			return dispatcherItem;
 		}
 
 		private void Execute (DispatcherItem dispatcherItem)

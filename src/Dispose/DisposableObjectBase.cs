@@ -34,7 +34,7 @@ namespace RenlaVan.Utilities.Dispose
 				throw new ArgumentNullException("disposeStack");
 			}
 
-			disposeStack.Push<DisposableObjectBase>(this);
+			disposeStack.Push(this);
 		}
 
 		~DisposableObjectBase()

@@ -13,9 +13,7 @@ namespace RenlaVan.Utilities.Extensions
 		{
 			if (enable)
 			{
-				IDispatcher dispatcherWithLogging = new DispatcherWithLogging(dispatcher);
-
-				return dispatcherWithLogging;
+				return new DispatcherWithLogging(dispatcher);
 			}
 			else
 			{

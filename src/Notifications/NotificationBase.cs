@@ -26,7 +26,7 @@ namespace RenlaVan.Utilities.Notifications
 
         protected void InternalRaise(Func<bool> stopRaise, TArgument argument)
         {
-            var pairs = new KeyValuePair<Guid, Action<TArgument>>[] { };
+            KeyValuePair<Guid, Action<TArgument>>[] pairs;
             lock (Subscribers)
             {
                 // A snapshot is taken so handlers can subscribe or unsubscribe during a raise

@@ -11,8 +11,7 @@ namespace RenlaVan.Utilities.Process
         /// </summary>
         public static bool AmIOnYourThread(this Thread desiredThread)
         {
-            var currentThread = Thread.CurrentThread;
-            return currentThread.ManagedThreadId == desiredThread.ManagedThreadId;
+            return Thread.CurrentThread.ManagedThreadId == desiredThread.ManagedThreadId;
         }
 
         /// <summary>

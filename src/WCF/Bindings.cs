@@ -81,7 +81,7 @@ namespace RenlaVan.Utilities.WCF
 
 		private static Binding CreateNetNamedPipeBinding()
 		{
-			var returnValue = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
+			return new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
 			{
 				TransferMode = TransferMode.Buffered,
 				MaxBufferSize = MessageSize,
@@ -91,12 +91,11 @@ namespace RenlaVan.Utilities.WCF
 				ReceiveTimeout = SendReceiveTimeout,
 				ReaderQuotas = XmlDictionaryReaderQuotas.Max,
 			};
-			return returnValue;
 		}
 
 		private static Binding CreateNetNamedPipeBindingStreamed()
 		{
-			var returnValue = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
+			return new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
 			{
 				TransferMode = TransferMode.Streamed,
 				MaxBufferSize = MessageSize,
@@ -106,7 +105,6 @@ namespace RenlaVan.Utilities.WCF
 				ReceiveTimeout = SendReceiveTimeout,
 				ReaderQuotas = XmlDictionaryReaderQuotas.Max,
 			};
-			return returnValue;
 		}
 
 		private static Binding CreateNetTcpBinding()

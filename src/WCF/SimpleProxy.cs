@@ -40,26 +40,22 @@ namespace RenlaVan.Utilities.WCF
 
 		protected TResult DoRemoteCall<TResult>(Func<TChannel, TResult> interfaceMethod)
 		{
-			var returnValue = Connection == null ? default(TResult) : Connection.DoRemoteCall(interfaceMethod, RecoverRemoteCall, RethrowExceptionOnRemoteCall);
-			return returnValue;
+			return Connection == null ? default(TResult) : Connection.DoRemoteCall(interfaceMethod, RecoverRemoteCall, RethrowExceptionOnRemoteCall);
 		}
 
 		protected TResult DoRemoteCall<TResult>(Func<TChannel, TResult> interfaceMethod, bool recoverRemoteCall, bool rethrowExceptionOnRemoteCall)
 		{
-			var returnValue = Connection == null ? default(TResult) : Connection.DoRemoteCall(interfaceMethod, recoverRemoteCall, rethrowExceptionOnRemoteCall);
-			return returnValue;
+			return Connection == null ? default(TResult) : Connection.DoRemoteCall(interfaceMethod, recoverRemoteCall, rethrowExceptionOnRemoteCall);
 		}
 
 		protected bool DoRemoteCall(Action<TChannel> interfaceMethod, bool recoverRemoteCall, bool rethrowExceptionOnRemoteCall)
 		{
-			var returnValue = Connection != null && Connection.DoRemoteCall(interfaceMethod, recoverRemoteCall, rethrowExceptionOnRemoteCall);
-			return returnValue;
+			return Connection != null && Connection.DoRemoteCall(interfaceMethod, recoverRemoteCall, rethrowExceptionOnRemoteCall);
 		}
 
 		protected bool DoRemoteCall(Action<TChannel> interfaceMethod)
 		{
-			var returnValue = Connection != null && Connection.DoRemoteCall(interfaceMethod, RecoverRemoteCall, RethrowExceptionOnRemoteCall);
-			return returnValue;
+			return Connection != null && Connection.DoRemoteCall(interfaceMethod, RecoverRemoteCall, RethrowExceptionOnRemoteCall);
 		}
 
 		protected abstract string RawURI { get; }

@@ -101,8 +101,7 @@ namespace RenlaVan.Utilities.WCF
 
 		public TResult Invoke<TResult>(Func<TResult> function)
 		{
-			var returnValue = RethrowAsFaultException(() => Dispatcher.Invoke(function));
-			return returnValue;
+			return RethrowAsFaultException(() => Dispatcher.Invoke(function));
 		}
 
 		public void Post(Action action)

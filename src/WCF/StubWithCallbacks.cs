@@ -50,8 +50,7 @@ namespace RenlaVan.Utilities.WCF
 
 		string[] ISubscription.GetCallbacksOfInterest(Guid cookie)
 		{
-			var returnValue = Dispatcher.Invoke(() => Subscriptions.GetCallbacksOfInterest(cookie));
-			return returnValue;
+			return Dispatcher.Invoke(() => Subscriptions.GetCallbacksOfInterest(cookie));
 		}
 
 		void ISubscription.SetCallbacksOfInterest(Guid cookie, string[] notifications)

@@ -6,8 +6,7 @@ namespace RenlaVan.Utilities.WCF
 	{
 		public static string FormatURI(string uri, bool enableTCP, string serviceHostNameOrIPAddress, int tcpPortNumber)
 		{
-			var returnValue = Bindings.FormatURI(uri, enableTCP, serviceHostNameOrIPAddress, tcpPortNumber);
-			return returnValue;
+			return Bindings.FormatURI(uri, enableTCP, serviceHostNameOrIPAddress, tcpPortNumber);
 		}
 	}
 }
