@@ -38,7 +38,7 @@ namespace RenlaVan.Utilities.Formatters
 
 		public static string Format(this ulong value)
 		{
-			if(value == 0)
+			if(value == ZeroBytes)
 			{
 				return "0 bytes";
 			}

@@ -26,7 +26,7 @@ namespace RenlaVan.Utilities.WCF
         public bool Connected { get; private set; }
 
         public TChannel Channel { get; private set; }
-        private const int MaxPingTimeInSeconds = 60;
+        protected const int MaxPingTimeInSeconds = 60;
 
         public WCFConnection(IDisposeStack disposeStack)
             : base(disposeStack)

@@ -89,7 +89,7 @@ namespace RenlaVan.Utilities.WCF
             return true;
         }
 
-        public override bool PingWithRetry(Func<TChannel, bool> pingMethod, Func<bool> shouldIStop, int timeout = 60)
+        public override bool PingWithRetry(Func<TChannel, bool> pingMethod, Func<bool> shouldIStop, int timeout = MaxPingTimeInSeconds)
         {
             var result = base.PingWithRetry(pingMethod, shouldIStop, timeout);
             // Subscribing again after a good ping covers the case where the first subscribe, or a
